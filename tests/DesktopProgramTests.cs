@@ -110,8 +110,13 @@ public sealed class DesktopProgramTests : IDisposable
 
     private Process Start(string exe)
     {
-        Process program = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false });
-        started.Add(program);
+        // Mono's Windows Forms at times can't open the display while another X client connects, and exits at once: start it again.
+        Process program = null;
+        for (int attempt = 0; attempt < 3 && (program == null || program.WaitForExit(1500)); attempt++)
+        {
+            program = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false });
+            started.Add(program);
+        }
         return program;
     }
 
