@@ -219,7 +219,7 @@ internal static class DesktopProgram
 
             ProcessStartInfo start = new ProcessStartInfo { FileName = node, Arguments = "--no-warnings \"" + server + "\"", WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
             start.EnvironmentVariables["NODE_ENV"] = "production";
-            start.EnvironmentVariables["HOST"] = "0.0.0.0";
+            start.EnvironmentVariables["HOST"] = "127.0.0.1";
             start.EnvironmentVariables["PORT"] = "4173";
             start.EnvironmentVariables["ELLERA_HOME"] = root;
             start.EnvironmentVariables["ELLERA_NODE"] = node;
@@ -247,7 +247,7 @@ internal static class DesktopProgram
                 request.Timeout = 1200;
                 request.ReadWriteTimeout = 1200;
                 request.Method = "GET";
-                using (HttpWebResponse response = (HttpWebResponse)await request.GetResponseAsync())
+                using (HttpWebResponse response = (HttpWebResponse)await Task.Run(() => request.GetResponse()))
                 {
                     return response.StatusCode == HttpStatusCode.OK;
                 }

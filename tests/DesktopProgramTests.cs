@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Threading;
 using Xunit;
 
@@ -27,6 +29,7 @@ public sealed class DesktopProgramTests : IDisposable
         WaitFor("^Driver workspace .* ElleRa$");
         Assert.False(Process.GetProcessById(int.Parse(File.ReadAllText(PidFile))).HasExited);
         Assert.True(Healthy());
+        Assert.All(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Where(listener => listener.Port == 4173), listener => Assert.True(IPAddress.IsLoopback(listener.Address)));
         WaitFor("^No deliveries are planned yet.$", "--onlyvisible");
         Assert.Equal("", Xdotool("search --onlyvisible --name \"^Starting your workspace\""));
     }
